@@ -1,0 +1,34 @@
+using System;
+
+internal partial class Module1
+{
+	// The host's command and variable interfaces, null until the host hands them over. Each takes a
+	// null-terminated UTF-16 text and returns a UTF-16 text allocated with CoTaskMem.
+	internal unsafe static void* l;
+
+	internal unsafe static void* k;
+
+	internal unsafe static string ba(string text, void* entry, string notInitializedMessage, string emptyMessage)
+	{
+		if (entry == null)
+		{
+			throw new InvalidOperationException(notInitializedMessage);
+		}
+		if (string.IsNullOrEmpty(text))
+		{
+			throw new ArgumentException(emptyMessage);
+		}
+		char* input = ToCoTaskMemString(text);
+		char* reply = null;
+		try
+		{
+			reply = ((delegate* unmanaged<char*, char*>)entry)(input);
+			return TrimLineEnd(new string(reply));
+		}
+		finally
+		{
+			TCCPowerShell_FreeString(reply);
+			TCCPowerShell_FreeString(input);
+		}
+	}
+}
