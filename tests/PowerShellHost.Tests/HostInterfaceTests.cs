@@ -1,0 +1,31 @@
+using System;
+using System.Runtime.InteropServices;
+using TakeCommand;
+using Xunit;
+
+// The only test class that sets or reads Module1.l and Module1.k: xunit runs classes in parallel.
+public unsafe class HostInterfaceTests
+{
+	[UnmanagedCallersOnly]
+	private static char* Echo(char* text)
+	{
+		return (char*)Marshal.StringToCoTaskMemUni("echo " + new string(text) + "\r\n\r\n");
+	}
+
+	[Fact]
+	public void InvokeCommandWithoutInterfaceSaysItIsNotInitialized()
+	{
+		Module1.l = null;
+		InvalidOperationException error = Assert.Throws<InvalidOperationException>(() => PowerShellHost.InvokeCommand("dir"));
+		Assert.Equal("Take Command command interface is not initialized.", error.Message);
+	}
+
+	[Fact]
+	public void InvokeCommandRefusesEmptyTextAndTrimsTheReply()
+	{
+		Module1.l = (delegate* unmanaged<char*, char*>)&Echo;
+		ArgumentException error = Assert.Throws<ArgumentException>(() => PowerShellHost.InvokeCommand(""));
+		Assert.Equal("Take Command command cannot be null or empty.", error.Message);
+		Assert.Equal("echo dir", PowerShellHost.InvokeCommand("dir"));
+	}
+}
