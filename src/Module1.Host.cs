@@ -1,4 +1,6 @@
 using System;
+using System.Runtime.InteropServices;
+using PowerShellInterop;
 
 internal partial class Module1
 {
@@ -30,5 +32,31 @@ internal partial class Module1
 			TCCPowerShell_FreeString(reply);
 			TCCPowerShell_FreeString(input);
 		}
+	}
+
+	// The exports that the host calls.
+	internal unsafe static void TCCPowerShell_Initialize(void* command, void* variables)
+	{
+		l = command;
+		k = variables;
+	}
+
+	internal unsafe static NativePowerShellSession* TCCPowerShell_CreateSession()
+	{
+		NativePowerShellSession* session = (NativePowerShellSession*)Marshal.AllocHGlobal(sizeof(NativePowerShellSession));
+		return InitializeSession(session);
+	}
+
+	// The reply is released by the host with TCCPowerShell_FreeString.
+	internal unsafe static char* TCCPowerShell_Execute(NativePowerShellSession* session, char* command)
+	{
+		return ToCoTaskMemString(GetManagedSession((SessionHandleRoot*)session).Execute(new string(command)));
+	}
+
+	internal unsafe static void TCCPowerShell_CloseSession(NativePowerShellSession* session)
+	{
+		ToManagedSession((SessionHandleRoot*)session).Dispose();
+		FreeSessionRoot((SessionHandleRoot*)session);
+		Marshal.FreeHGlobal((IntPtr)session);
 	}
 }
