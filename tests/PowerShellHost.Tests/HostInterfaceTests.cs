@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using PowerShellInterop;
 using TakeCommand;
 using Xunit;
 
@@ -10,6 +11,12 @@ public unsafe class HostInterfaceTests
 	private static char* Echo(char* text)
 	{
 		return (char*)Marshal.StringToCoTaskMemUni("echo " + new string(text) + "\r\n\r\n");
+	}
+
+	[UnmanagedCallersOnly]
+	private static char* Expand(char* expression)
+	{
+		return (char*)Marshal.StringToCoTaskMemUni("value of " + new string(expression));
 	}
 
 	[Fact]
@@ -27,5 +34,22 @@ public unsafe class HostInterfaceTests
 		ArgumentException error = Assert.Throws<ArgumentException>(() => PowerShellHost.InvokeCommand(""));
 		Assert.Equal("Take Command command cannot be null or empty.", error.Message);
 		Assert.Equal("echo dir", PowerShellHost.InvokeCommand("dir"));
+	}
+
+	[Fact]
+	public void SessionCommandsCallBackIntoTheHostInterfaces()
+	{
+		Module1.TCCPowerShell_Initialize((delegate* unmanaged<char*, char*>)&Echo, (delegate* unmanaged<char*, char*>)&Expand);
+		NativePowerShellSession* session = Module1.TCCPowerShell_CreateSession();
+		try
+		{
+			Assert.Equal("echo dir", SessionTests.Execute(session, "[TakeCommand.PowerShellHost]::InvokeCommand('dir')"));
+			Assert.Equal("value of %HOME%", SessionTests.Execute(session, "[TakeCommand.PowerShellHost]::ExpandValue('%HOME%')"));
+			Assert.Contains("Take Command command cannot be null or empty.", SessionTests.Execute(session, "[TakeCommand.PowerShellHost]::InvokeCommand('')"));
+		}
+		finally
+		{
+			Module1.TCCPowerShell_CloseSession(session);
+		}
 	}
 }
