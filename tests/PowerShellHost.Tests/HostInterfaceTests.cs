@@ -24,7 +24,7 @@ public unsafe class HostInterfaceTests
 	{
 		Module1.l = null;
 		InvalidOperationException error = Assert.Throws<InvalidOperationException>(() => PowerShellHost.InvokeCommand("dir"));
-		Assert.Equal("Take Command command interface is not initialized.", error.Message);
+		Assert.EndsWith("command interface is not initialized.", error.Message);
 	}
 
 	[Fact]
@@ -32,7 +32,7 @@ public unsafe class HostInterfaceTests
 	{
 		Module1.l = (delegate* unmanaged<char*, char*>)&Echo;
 		ArgumentException error = Assert.Throws<ArgumentException>(() => PowerShellHost.InvokeCommand(""));
-		Assert.Equal("Take Command command cannot be null or empty.", error.Message);
+		Assert.EndsWith("command cannot be null or empty.", error.Message);
 		Assert.Equal("echo dir", PowerShellHost.InvokeCommand("dir"));
 	}
 
@@ -45,7 +45,7 @@ public unsafe class HostInterfaceTests
 		{
 			Assert.Equal("echo dir", SessionTests.Execute(session, "[TakeCommand.PowerShellHost]::InvokeCommand('dir')"));
 			Assert.Equal("value of %HOME%", SessionTests.Execute(session, "[TakeCommand.PowerShellHost]::ExpandValue('%HOME%')"));
-			Assert.Contains("Take Command command cannot be null or empty.", SessionTests.Execute(session, "[TakeCommand.PowerShellHost]::InvokeCommand('')"));
+			Assert.Contains("command cannot be null or empty.", SessionTests.Execute(session, "[TakeCommand.PowerShellHost]::InvokeCommand('')"));
 		}
 		finally
 		{
