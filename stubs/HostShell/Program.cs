@@ -1,7 +1,7 @@
 // Stand-in for the host shell, a Windows program that this machine lacks. It does the host's part
 // and no more: it hands the module its command and variable interfaces, opens one session, runs
-// each line of standard input in it as a PowerShell command, prints the reply where there is one, and closes the
-// session at the end of input.
+// each line of standard input in it as a PowerShell command, prints the reply where there is one,
+// and closes the session at the end of input.
 using System;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
