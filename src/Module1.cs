@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Management.Automation;
+using System.Management.Automation.Language;
 using System.Runtime.CompilerServices;
 using System.Runtime.ConstrainedExecution;
 using System.Runtime.InteropServices;
@@ -201,8 +202,8 @@ internal partial class Module1
 			return string.Empty;
 		}
 		// Doubling a single quote is how PowerShell escapes it inside a single-quoted literal:
-		// O'Brien becomes O''Brien.
-		return value.Replace("'", "''");
+		// O'Brien becomes O''Brien. The typographic quotes (‘ ’ ‚ ‛) end the literal too.
+		return CodeGeneration.EscapeSingleQuotedStringContent(value);
 	}
 
 	internal unsafe static NativePowerShellSession* InitializeSession(NativePowerShellSession* session)

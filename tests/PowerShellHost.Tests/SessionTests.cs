@@ -33,6 +33,7 @@ public unsafe class SessionTests
 		Assert.Equal("1" + Environment.NewLine + "2" + Environment.NewLine + "3", Execute(session, "1..3"));
 		Assert.Equal("x", Execute(session, "throw 'x'"));
 		Assert.Equal("out" + Environment.NewLine + "bad", Execute(session, "'out'; Write-Error 'bad'"));
+		Assert.Equal("it’s 'so'", Execute(session, "'" + Module1.EscapeSingleQuotes("it’s 'so'") + "'"));
 
 		Module1.TCCPowerShell_CloseSession(session);
 		Assert.ThrowsAny<InvalidRunspaceStateException>(() => managed.Execute("1"));
