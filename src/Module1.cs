@@ -143,7 +143,7 @@ internal partial class Module1
 		}
 		// Strips every trailing CR and LF, not just one pair: "a\r\n\r\n" becomes "a". Interior
 		// line breaks are kept.
-		return value.TrimEnd(new char[2] { '\r', '\n' });
+		return value.TrimEnd('\r', '\n');
 	}
 
 	/// <summary>
@@ -173,13 +173,12 @@ internal partial class Module1
 		{
 			return string.Empty;
 		}
-		string text;
 		// A PSObject may wrap another PSObject; recursion unwraps down to the real base object.
 		if (baseObject is PSObject nested)
 		{
 			return ResultToString(nested);
 		}
-		if ((text = baseObject as string) != null)
+		if (baseObject is string text)
 		{
 			return text;
 		}
@@ -273,8 +272,7 @@ internal partial class Module1
 	{
 		// Reasons 0 and 1 mean the native DLL entry point is still running, where managed code
 		// must not run; any other value is allowed.
-		uint result = __scrt_native_dllmain_reason;
-		switch (result)
+		switch (__scrt_native_dllmain_reason)
 		{
 		default:
 			return true;
@@ -516,7 +514,7 @@ internal partial class Module1
 		if (domainHandle != null)
 		{
 			IntPtr handle = new IntPtr(domainHandle);
-			return (ValueType)GCHandle.FromIntPtr(handle);
+			return GCHandle.FromIntPtr(handle);
 		}
 		return null;
 	}
@@ -584,14 +582,12 @@ internal partial class Module1
 	[DebuggerStepThrough]
 	internal unsafe static int _initatexit_m()
 	{
-		bool znfull = true;
 		int num = 0;
-		if (AcquireDomainHandle() == znfull)
+		if (AcquireDomainHandle())
 		{
 			// 256 bytes give room for 32 eight-byte function pointers, which is where the size of
 			// 32 comes from. The pointer is stored encoded, so readers must decode it first.
-			IntPtr zntemp = Marshal.AllocHGlobal(256);
-			au = (delegate*<void>*)EncodePointer(zntemp.ToPointer());
+			au = (delegate*<void>*)EncodePointer(Marshal.AllocHGlobal(256).ToPointer());
 			ay = au;
 			ax = 32uL;
 			num = 1;
@@ -603,11 +599,9 @@ internal partial class Module1
 	[DebuggerStepThrough]
 	internal unsafe static int _initatexit_app_domain()
 	{
-		bool znfull = true;
-		if (AcquireDomainHandle() == znfull)
+		if (AcquireDomainHandle())
 		{
-			IntPtr zntemp = Marshal.AllocHGlobal(256);
-			__onexitbegin_app_domain = (delegate*<void>*)EncodePointer(zntemp.ToPointer());
+			__onexitbegin_app_domain = (delegate*<void>*)EncodePointer(Marshal.AllocHGlobal(256).ToPointer());
 			// Begin equal to end means the exit list starts empty.
 			__onexitend_app_domain = __onexitbegin_app_domain;
 			__exit_list_size_app_domain = 32uL;
@@ -629,7 +623,6 @@ internal partial class Module1
 		// The incoming "pointer" is really a metadata token, which is resolved to a callable entry
 		// in this module.
 		RuntimeMethodHandle methodHandle = moduleHandle.ResolveMethodHandle((int)(nint)methodToken);
-		IntPtr intPtr = methodHandle.GetFunctionPointer();
-		return (delegate*<void*>)intPtr.ToPointer();
+		return (delegate*<void*>)methodHandle.GetFunctionPointer().ToPointer();
 	}
 }

@@ -8,7 +8,7 @@ namespace TakeCommand
 		/// </summary>
 		public unsafe static string InvokeCommand(string command)
 		{
-			return Module1.ba(command, (void*)Module1.l, "Take Command command interface is not initialized.", "Take Command command cannot be null or empty.");
+			return Module1.ba(command, Module1.l, "Take Command command interface is not initialized.", "Take Command command cannot be null or empty.");
 		}
 
 		/// <summary>
@@ -16,7 +16,7 @@ namespace TakeCommand
 		/// </summary>
 		public unsafe static string ExpandValue(string expression)
 		{
-			return Module1.ba(expression, (void*)Module1.k, "Take Command variable interface is not initialized.", "Take Command variable expression cannot be null or empty.");
+			return Module1.ba(expression, Module1.k, "Take Command variable interface is not initialized.", "Take Command variable expression cannot be null or empty.");
 		}
 	}
 }
