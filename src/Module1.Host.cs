@@ -55,7 +55,7 @@ internal partial class Module1
 
 	internal unsafe static void TCCPowerShell_CloseSession(NativePowerShellSession* session)
 	{
-		ToManagedSession((SessionHandleRoot*)session).Dispose();
+		GetManagedSession((SessionHandleRoot*)session).Dispose();
 		FreeSessionRoot((SessionHandleRoot*)session);
 		Marshal.FreeHGlobal((IntPtr)session);
 	}

@@ -229,13 +229,6 @@ internal partial class Module1
 		return (ManagedPowerShellSession)((GCHandle)handle).Target;
 	}
 
-	[SecuritySafeCritical]
-	internal unsafe static ManagedPowerShellSession ToManagedSession(SessionHandleRoot* root)
-	{
-		IntPtr handle = new IntPtr(*(long*)root);
-		return (ManagedPowerShellSession)((GCHandle)handle).Target;
-	}
-
 	[DebuggerStepThrough]
 	[SecurityCritical]
 	internal unsafe static void FreeSessionRoot(SessionHandleRoot* root)
